@@ -1,0 +1,3 @@
+namespace VideoImport.Services.Transfer;
+
+public record TransferRunResult(bool WasCancelled, TimeSpan Elapsed);

@@ -1,0 +1,7 @@
+namespace VideoImport.Services.Connect.Lifecycle;
+
+public sealed record AutoStartDecision(
+    AutoStartOutcome Outcome,
+    string? InterfaceId,
+    int Port,
+    string Reason);

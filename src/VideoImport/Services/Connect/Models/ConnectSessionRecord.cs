@@ -1,0 +1,10 @@
+namespace VideoImport.Services.Connect.Models;
+
+public enum ConnectSessionState
+{
+    Pending,
+    Receiving,
+    Completed,
+    Cancelled,
+    Interrupted
+}

@@ -1,0 +1,87 @@
+using System.Windows;
+using VideoImport.ViewModels;
+
+namespace VideoImport.Views;
+
+public partial class ConnectWindow : Window
+{
+    public static ConnectWindow? CurrentActiveWindow { get; private set; }
+    private static ReceivingWindow? _autoReceivingWindow;
+
+    public ConnectWindow()
+    {
+        InitializeComponent();
+        CurrentActiveWindow = this;
+        DataContext = App.Current.Connect;
+
+        if (DataContext is ConnectViewModel vm)
+        {
+            SetupViewModel(vm);
+        }
+        else
+        {
+            DataContextChanged += (_, _) =>
+            {
+                if (DataContext is ConnectViewModel vm)
+                {
+                    SetupViewModel(vm);
+                }
+            };
+        }
+    }
+
+    private void SetupViewModel(ConnectViewModel vm)
+    {
+        vm.AutoOpenReceivingRequested += OnAutoOpenReceivingRequested;
+    }
+
+    private void OnAutoOpenReceivingRequested(ConnectReceivingViewModel receivingVm)
+    {
+        Dispatcher.BeginInvoke(() =>
+        {
+            if (IsLoaded && IsVisible)
+            {
+                if (DataContext is ConnectViewModel vm)
+                {
+                    vm.SelectedTabIndex = 0;
+                }
+                if (WindowState == WindowState.Minimized)
+                {
+                    WindowState = WindowState.Normal;
+                }
+            }
+            else
+            {
+                if (_autoReceivingWindow is null || !_autoReceivingWindow.IsLoaded)
+                {
+                    _autoReceivingWindow = new ReceivingWindow(receivingVm);
+                    _autoReceivingWindow.ShowActivated = false;
+                    _autoReceivingWindow.Show();
+                }
+                else
+                {
+                    _autoReceivingWindow.Activate();
+                }
+            }
+        });
+    }
+
+    private void CloseButton_Click(object sender, RoutedEventArgs e)
+    {
+        Close();
+    }
+
+    protected override void OnClosed(System.EventArgs e)
+    {
+        base.OnClosed(e);
+        if (ReferenceEquals(CurrentActiveWindow, this))
+        {
+            CurrentActiveWindow = null;
+        }
+
+        if (DataContext is ConnectViewModel vm)
+        {
+            vm.AutoOpenReceivingRequested -= OnAutoOpenReceivingRequested;
+        }
+    }
+}
