@@ -124,7 +124,7 @@ public partial class ConnectViewModel : ObservableObject, IDisposable
     private ObservableCollection<PairedDevice> pairedDevices = new();
 
     [ObservableProperty]
-    private ObservableCollection<TransferItemViewModel> activeTransfers = new();
+    private ObservableCollection<ReceivingFileItemViewModel> activeTransfers = new();
 
     [ObservableProperty]
     private string diagnosticSummary = "Aguardando ativação do receptor.";
@@ -856,7 +856,7 @@ public partial class ConnectViewModel : ObservableObject, IDisposable
     private void OnSessionStateChangedForLifecycle(string sessionId, VideoImport.Services.Connect.Models.ConnectSessionState state)
     {
         if (state is not (VideoImport.Services.Connect.Models.ConnectSessionState.Completed
-            or VideoImport.Services.Connect.Models.ConnectSessionState.CompletedWithErrors
+            or VideoImport.Services.Connect.Models.ConnectSessionState.Cancelled
             or VideoImport.Services.Connect.Models.ConnectSessionState.Interrupted))
         {
             return;
@@ -953,7 +953,7 @@ public partial class ConnectViewModel : ObservableObject, IDisposable
                 DiagnosticSummary = "Início automático não realizado: " + decision.Reason;
                 RaiseNotification("Receptor não iniciado", decision.Reason);
                 break;
-            case VideoImport.Services.Connect.Lifecycle.AutoStartOutcome.NoProtectedPairings:
+            case VideoImport.Services.Connect.Lifecycle.AutoStartOutcome.SkippedNoPairedDevice:
             default:
                 break;
         }

@@ -222,7 +222,7 @@ public partial class MainViewModel : ObservableObject
         var structure = string.IsNullOrWhiteSpace(p.DestinationStructure) ? "(sem subpastas)" : p.DestinationStructure;
         var activeRuleCount = p.DestinationRules.Count(r => r.Enabled);
         var orientationLabel = p.SeparateByOrientation
-            ? $"  |  Orientação: separa ({(p.OrientationRuleMode == OrientationRuleMode.AdditiveWithRules ? "soma com regras" : "regras sobrepõem")})"
+            ? $"  |  Orientação: separa ({(p.OrientationRuleMode == OrientationRuleMode.Combine ? "soma com regras" : "regras sobrepõem")})"
             : "";
         // O que de fato ficou definido: estrutura personalizada (da janela de regras) tem prioridade sobre o modelo automático.
         var effectiveStructure = DestinationResolver.EffectiveStructure(p);
@@ -382,7 +382,7 @@ public partial class MainViewModel : ObservableObject
             "Dispositivo MTP não encontrado", MessageBoxButton.YesNo, MessageBoxImage.Warning);
         if (ask != MessageBoxResult.Yes) return false;
 
-        var picker = new MtpDeviceBrowserWindow(selectFilesMode: false) { Owner = System.Windows.Application.Current.MainWindow };
+        var picker = new MtpDeviceBrowserWindow(folderSelectionMode: false) { Owner = System.Windows.Application.Current.MainWindow };
         if (picker.ShowDialog() != true) return false;
 
         profile.MtpDeviceSerialNumber = picker.SelectedDeviceSerialNumber;
@@ -721,7 +721,7 @@ public partial class MainViewModel : ObservableObject
         {
             try
             {
-                await provider.DeleteAsync(item.SourceIdentifier);
+                await provider.DeleteAsync(item.SourceIdentifier, CancellationToken.None);
                 deleted.Add(item);
                 _logService.Log("[Exclusão manual, sem transferência prévia] Excluído da origem: " + item.Name);
             }
@@ -763,7 +763,7 @@ public partial class MainViewModel : ObservableObject
             Directory.CreateDirectory(tempRoot);
             // Usa só o nome simples do arquivo; uma cópia anterior com o mesmo nome é sobrescrita.
             var tempPath = Path.Combine(tempRoot, item.Name);
-            await using var source = await provider.OpenReadAsync(item.SourceIdentifier);
+            await using var source = await provider.OpenReadAsync(item.SourceIdentifier, CancellationToken.None);
             await using var dest = new FileStream(tempPath, FileMode.Create, FileAccess.Write);
             await source.CopyToAsync(dest);
             _logService.Log("Baixado para pré-visualização temporária: " + item.Name);

@@ -2,14 +2,6 @@ using System.Windows;
 
 namespace VideoImport.Views;
 
-public enum ConfirmChoice
-{
-    Primary,
-    Secondary,
-    /// <summary>Fechou sem uma escolha (X) — não fazer nada.</summary>
-    Dismissed,
-}
-
 public partial class ConfirmCloseWindow : Window
 {
     private ConfirmChoice _choice = ConfirmChoice.Dismissed;

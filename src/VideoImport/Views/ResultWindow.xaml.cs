@@ -5,7 +5,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using VideoImport.Helpers;
 using VideoImport.Models;
-using VideoImport.Services.Categorization;
 using VideoImport.Services.Geo;
 using VideoImport.Services.Media;
 using VideoImport.Services.Transfer;
@@ -163,7 +162,7 @@ public partial class ResultWindow : Window
                 if (!wantOrientation && !wantLocation) continue;
 
                 // Orientação e local saem de uma única leitura do arquivo no destino.
-                var probe = await MediaMetadataProbe.ProbeFileAsync(item.EffectiveDestinationPath, wantOrientation, wantLocation);
+                var probe = await MediaMetadataProbe.ProbeFileAsync(item.EffectiveDestinationPath, wantOrientation, wantLocation, CancellationToken.None);
 
                 if (wantOrientation)
                 {
@@ -173,7 +172,7 @@ public partial class ResultWindow : Window
 
                 if (wantLocation)
                 {
-                    var location = await _locationResolver.ResolveAsync(probe);
+                    var location = await _locationResolver.ResolveAsync(probe, CancellationToken.None);
                     if (location.Place is { IsEmpty: false } place)
                     {
                         item.Place = place;
