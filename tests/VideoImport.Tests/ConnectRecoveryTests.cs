@@ -1,0 +1,64 @@
+using System.Security.Cryptography;
+using VideoImport.Services.Connect.Models;
+using VideoImport.Services.Connect.Security;
+
+namespace VideoImport.Tests;
+
+public class ConnectRecoveryTests
+{
+    private static ConnectFileRecord File(string sessionId, string fileId, byte[] data) => new(
+        sessionId, fileId, fileId + ".mp4", data.Length, "video/mp4", new DateTime(2026, 6, 1, 0, 0, 0, DateTimeKind.Utc), "MediaStore", 0,
+        "DCIM", "p", Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant(), null, 0, ConnectFileTransferState.Pending,
+        "", null, null, false, DateTime.UtcNow);
+
+    [Fact]
+    public async Task After_a_stop_mid_transfer_a_kept_part_is_interrupted_and_a_file_already_imported_is_verified()
+    {
+        await using var host = new ConnectHost();
+        await host.Database.InitializeAsync();
+        var session = new ConnectSessionRecord("s1", "pixel", "p", ConnectSessionState.Receiving, DateTime.UtcNow, DateTime.UtcNow, 0, 0);
+        await host.Database.CreateSessionAsync(session);
+        var partial = new byte[] { 1, 2, 3, 4 };
+        var imported = new byte[] { 9, 8, 7 };
+        await host.Database.AddFilesToSessionAsync("s1", [File("s1", "half", partial), File("s1", "done", imported)]);
+
+        // "half" stopped after its first chunk; "done" was copied to its destination before the state was recorded.
+        var written = await host.Storage.WriteChunkAsync("s1", "half", 0, new MemoryStream(partial[..2]), 2, null);
+        await host.Database.UpdateChunkProgressAsync("s1", "half", written);
+        var destination = host.Temp.Write("Videos/done.mp4", imported);
+        await host.Database.UpdateFileStateAsync("s1", "done", ConnectFileTransferState.Importing,
+            destinationRef: "done.mp4", plannedDestinationFolder: Path.GetDirectoryName(destination));
+
+        var report = await host.Reconciler.ReconcileAsync();
+
+        Assert.Equal((1, 1, 1, 0), (report.SessionsUpdated, report.Verified, report.Interrupted, report.Failed));
+        var files = (await host.Database.GetFilesForSessionAsync("s1")).ToDictionary(f => f.FileId);
+        Assert.Equal(ConnectFileTransferState.Interrupted, files["half"].TransferState);
+        Assert.True(System.IO.File.Exists(host.Storage.GetPartFilePath("s1", "half")), "a parte fica para o celular retomar");
+        Assert.Equal(ConnectFileTransferState.ImportedVerified, files["done"].TransferState);
+        Assert.Equal(destination, files["done"].FinalDestinationPath);
+        Assert.Equal(ConnectSessionState.Completed, (await host.Database.GetSessionAsync("s1"))!.State);
+    }
+
+    [Fact]
+    public void The_server_certificate_is_created_once_and_reused_from_its_folder()
+    {
+        using var temp = new TempFolder();
+        var first = new TlsCertificateService(temp.Path, new XorProtector()).GetOrCreateServerCertificate();
+        var again = new TlsCertificateService(temp.Path, new XorProtector()).GetOrCreateServerCertificate();
+
+        Assert.Equal(first.Certificate.Thumbprint, again.Certificate.Thumbprint);
+        Assert.Equal(first.SpkiSha256Hex, again.SpkiSha256Hex);
+        Assert.True(again.Certificate.HasPrivateKey);
+        Assert.Equal(Convert.FromHexString(first.SpkiSha256Hex), Convert.FromBase64String(first.SpkiSha256Base64));
+        Assert.Equal(first.SpkiSha256Hex.ToUpperInvariant(), first.ReadableFingerprint.Replace(":", ""));
+    }
+
+    [Fact]
+    public void Ids_that_could_leave_the_incoming_folder_are_refused()
+    {
+        var storage = new VideoImport.Services.Connect.Storage.ConnectStorageManager(Path.GetTempPath());
+        foreach (var id in new[] { "", "..", "a/b", @"a\b", "a:b", "x\0" })
+            Assert.Throws<ArgumentException>(() => storage.GetPartFilePath("s1", id));
+    }
+}
