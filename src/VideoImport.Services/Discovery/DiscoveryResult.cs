@@ -10,5 +10,5 @@ public record DiscoveryResult(
     IReadOnlyList<TransferItem> Items,
     IReadOnlyList<string> Warnings,
     int FoldersSearchedCount,
-    DateRange AppliedDateRange,
+    DateRange? AppliedDateRange,
     DateTime ImportTime);
