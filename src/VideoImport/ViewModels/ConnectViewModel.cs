@@ -243,7 +243,9 @@ public partial class ConnectViewModel : ObservableObject, IDisposable
         _importService = new VideoImport.Services.Connect.Import.WifiImportService(_database, _storageManager, null, _eventHub);
         _reconciler = new VideoImport.Services.Connect.Recovery.ConnectSessionReconciler(_database, _storageManager);
         _mdnsService = new VideoImport.Services.Connect.Discovery.MdnsDiscoveryService();
-        ProfilesVm = new ConnectProfilesViewModel(_configService);
+        ProfilesVm = new ConnectProfilesViewModel(_configService, null,
+            () => MainWindowViewModel()?.EditProfileCommand.Execute(null),
+            () => MainWindowViewModel()?.NewProfileCommand.Execute(null));
         ReceivingVm = new ConnectReceivingViewModel(_eventHub, _sessionManager, _importService, _storageManager, () => GetExposedProfiles(), () => GetCategories(), _clipboardWriter, _urlOpener);
         HistoryVm = new ConnectHistoryViewModel(_database, _clipboardWriter, _urlOpener);
 
@@ -263,6 +265,10 @@ public partial class ConnectViewModel : ObservableObject, IDisposable
 
         HistoryVm.LoadHistoryAsync();
     }
+
+    /// <summary>O editor de perfis existe na janela principal.</summary>
+    private static MainViewModel? MainWindowViewModel() =>
+        System.Windows.Application.Current?.MainWindow?.DataContext as MainViewModel;
 
     private void RunOnUi(Action action)
     {

@@ -6,6 +6,7 @@ namespace VideoImport.Views;
 public partial class ConnectWindow : Window
 {
     public static ConnectWindow? CurrentActiveWindow { get; private set; }
+    private const int HistoryTabIndex = 4;
     private static ReceivingWindow? _autoReceivingWindow;
 
     public ConnectWindow()
@@ -69,6 +70,12 @@ public partial class ConnectWindow : Window
     private void CloseButton_Click(object sender, RoutedEventArgs e)
     {
         Close();
+    }
+
+    /// <summary>"Histórico de pedidos": mostra a aba do histórico (o comando do botão o recarrega).</summary>
+    private void HistoryButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is ConnectViewModel vm) vm.SelectedTabIndex = HistoryTabIndex;
     }
 
     protected override void OnClosed(System.EventArgs e)
