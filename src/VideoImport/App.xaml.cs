@@ -42,6 +42,8 @@ public partial class App : Application
         base.OnStartup(e);
         var startInTray = e.Args.Contains("--tray", StringComparer.OrdinalIgnoreCase);
 
+        ApplyStartWithWindows();
+
         Connect = new ConnectViewModel();
         _tray = new TrayIconController(this);
 
@@ -57,6 +59,20 @@ public partial class App : Application
         _guard.StartListening(() => Dispatcher.BeginInvoke(new Action(ShowMainWindow)), _listenCts.Token);
 
         _ = Connect.TryAutoStartReceiverAsync();
+    }
+
+    /// <summary>Registra (ou remove) o início com o Windows na bandeja, conforme a configuração.</summary>
+    private static void ApplyStartWithWindows()
+    {
+        try
+        {
+            var enabled = new ConfigService().Load().ConnectStartWithWindows;
+            new StartupRegistration(new RegistryRunKeyStore(), Environment.ProcessPath!).SetEnabled(enabled);
+        }
+        catch (Exception)
+        {
+            // Sem acesso ao registro: o programa segue sem mudar o início automático.
+        }
     }
 
     public void ShowMainWindow()

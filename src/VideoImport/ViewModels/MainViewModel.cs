@@ -1,6 +1,10 @@
 using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Globalization;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Windows;
+using System.Windows.Data;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using VideoImport.Helpers;
@@ -8,6 +12,7 @@ using VideoImport.Models;
 using VideoImport.Services.Config;
 using VideoImport.Services.Discovery;
 using VideoImport.Services.Logging;
+using VideoImport.Services.Media;
 using VideoImport.Services.Sources;
 using VideoImport.Services.Sources.Mtp;
 using VideoImport.Services.Transfer;
@@ -138,6 +143,8 @@ public partial class MainViewModel : ObservableObject
         _deletionService = new Services.Deletion.DeletionService();
         _logService = new LogService();
         LogEntries = _logService.Entries;
+        FilesView = CollectionViewSource.GetDefaultView(_foundFiles);
+        FilesView.Filter = o => o is TransferItem item && IsShownByFilters(item);
 
         var config = _configService.Load();
         foreach (var category in config.Categories) Categories.Add(category);
@@ -186,6 +193,7 @@ public partial class MainViewModel : ObservableObject
     private void ClearDiscoveryResult()
     {
         _discoveredItems = Array.Empty<TransferItem>();
+        ShowFoundFiles();
         HasDiscoveryResult = false;
         FilesFoundSummary = "Arquivos encontrados: -";
         _previewWindow?.Close();
@@ -242,6 +250,179 @@ public partial class MainViewModel : ObservableObject
             DuplicatePolicy.Ask => "Perguntar",
             _ => p.DuplicatePolicy.ToString(),
         };
+    }
+
+    // ===== Arquivos encontrados: a grade, seus filtros e suas ações =====
+
+    private const string AllCategories = "Todas as categorias";
+    private const string AllSources = "Todas as origens";
+
+    private static readonly Regex SizeFilterPattern = new(
+        @"^\s*(?:(?<op>[<>])\s*(?<a>\d+(?:[.,]\d+)?)|(?<a>\d+(?:[.,]\d+)?)\s*-\s*(?<b>\d+(?:[.,]\d+)?))\s*(?<unit>[KMGT]?B)\s*$",
+        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+
+    private readonly ObservableCollection<TransferItem> _foundFiles = new();
+    private Func<long, bool>? _sizeFilter;
+
+    /// <summary>Os arquivos da última busca que a grade mostra, filtrados pela barra de filtros.</summary>
+    public ICollectionView FilesView { get; }
+
+    [ObservableProperty] private string fileFilter = "";
+    [ObservableProperty] private IReadOnlyList<string> categoryNames = [AllCategories];
+    [ObservableProperty] private string? categoryFilter = AllCategories;
+    [ObservableProperty] private IReadOnlyList<string> sourceRootFilters = [AllSources];
+    [ObservableProperty] private string? sourceRootFilter = AllSources;
+    [ObservableProperty] private string sizeFilterText = "";
+
+    partial void OnFileFilterChanged(string value) => FilesView.Refresh();
+    partial void OnCategoryFilterChanged(string? value) => FilesView.Refresh();
+    partial void OnSourceRootFilterChanged(string? value) => FilesView.Refresh();
+
+    partial void OnSizeFilterTextChanged(string value)
+    {
+        _sizeFilter = ParseSizeFilter(value);
+        FilesView.Refresh();
+    }
+
+    /// <summary>A grade acompanha cada busca e cada exclusão.</summary>
+    private void ShowFoundFiles()
+    {
+        _foundFiles.Clear();
+        foreach (var item in _discoveredItems) _foundFiles.Add(item);
+        RefreshFilterChoices();
+    }
+
+    private void RefreshFilterChoices()
+    {
+        CategoryNames = [AllCategories, .. _discoveredItems.Select(i => i.CategoryDisplay).Distinct().Order()];
+        SourceRootFilters = [AllSources, .. _discoveredItems.Select(i => i.SourceDisplay).Distinct().Order()];
+        if (CategoryFilter is null || !CategoryNames.Contains(CategoryFilter)) CategoryFilter = AllCategories;
+        if (SourceRootFilter is null || !SourceRootFilters.Contains(SourceRootFilter)) SourceRootFilter = AllSources;
+        FilesView.Refresh();
+    }
+
+    private bool IsShownByFilters(TransferItem item) =>
+        (string.IsNullOrWhiteSpace(FileFilter) || item.Name.Contains(FileFilter.Trim(), StringComparison.OrdinalIgnoreCase))
+        && (CategoryFilter is null or AllCategories || item.CategoryDisplay == CategoryFilter)
+        && (SourceRootFilter is null or AllSources || item.SourceDisplay == SourceRootFilter)
+        && (_sizeFilter?.Invoke(item.SizeBytes) ?? true);
+
+    /// <summary>"&gt;500 MB", "&lt;1 GB" ou "4-10 GB"; vazio ou ilegível não filtra nada.</summary>
+    private static Func<long, bool>? ParseSizeFilter(string text)
+    {
+        var match = SizeFilterPattern.Match(text ?? "");
+        if (!match.Success) return null;
+
+        var unit = Math.Pow(1024, "BKMGT".IndexOf(char.ToUpperInvariant(match.Groups["unit"].Value[0])));
+        double Bytes(string group) => double.Parse(match.Groups[group].Value.Replace(',', '.'), CultureInfo.InvariantCulture) * unit;
+        var a = Bytes("a");
+        return match.Groups["op"].Value switch
+        {
+            ">" => size => size > a,
+            "<" => size => size < a,
+            _ => size => size >= a && size <= Bytes("b"),
+        };
+    }
+
+    [RelayCommand]
+    private void ClearFilters()
+    {
+        FileFilter = "";
+        CategoryFilter = AllCategories;
+        SourceRootFilter = AllSources;
+        SizeFilterText = "";
+    }
+
+    [RelayCommand]
+    private void SelectAllFiles() => SetSelection(true);
+
+    [RelayCommand]
+    private void ClearFileSelection() => SetSelection(false);
+
+    private void SetSelection(bool selected)
+    {
+        foreach (var item in FilesView.Cast<TransferItem>()) item.IsSelected = selected;
+    }
+
+    private List<TransferItem> CheckedFiles() => _discoveredItems.Where(i => i.IsSelected).ToList();
+
+    /// <summary>Copia os arquivos marcados para uma pasta escolhida agora, sem excluir nada da origem.</summary>
+    [RelayCommand]
+    private async Task DownloadSelectedFilesAsync()
+    {
+        var items = CheckedFiles();
+        if (items.Count == 0)
+        {
+            StatusMessage = "Marque ao menos um arquivo na lista.";
+            return;
+        }
+
+        var dialog = new Microsoft.Win32.OpenFolderDialog { Title = "Copiar os arquivos marcados para..." };
+        if (dialog.ShowDialog() != true) return;
+        await CopySelectedToFolderAsync(items, dialog.FolderName);
+    }
+
+    [RelayCommand]
+    private async Task DeleteSelectedFilesAsync() => await DeleteSourceFilesNowAsync(CheckedFiles());
+
+    [RelayCommand]
+    private void EditDestinationCategory()
+    {
+        if (SelectedProfile is null) return;
+        ChangeDestination(CheckedFiles(), SelectedProfile, Categories.ToList(), _lastImportTime, System.Windows.Application.Current.MainWindow);
+    }
+
+    /// <summary>Altera o destino dos arquivos indicados: a categoria escolhida vira a categoria manual e a orientação, uma
+    /// orientação manual; o destino é recalculado com ela, como no ImportedFileRelocator. As regras do perfil só mudam se o
+    /// usuário pedir, no mesmo diálogo de orientação da tela de resultado.</summary>
+    public void ChangeDestination(IReadOnlyList<TransferItem> items, DeviceProfile profile, List<Category> categories, DateTime importTime, Window owner)
+    {
+        if (items.Count == 0)
+        {
+            StatusMessage = "Marque ao menos um arquivo na lista.";
+            return;
+        }
+
+        var dialog = new EditDestinationCategoryWindow(items.Count, categories,
+            showOrientation: items.Any(i => VideoOrientationDetector.IsSupported(i.Name)),
+            preferOrientation: items.Any(i => i.OrientationPending))
+        {
+            Owner = owner,
+        };
+        if (dialog.ShowDialog() != true) return;
+
+        if (dialog.SelectedOrientation is { } orientation)
+        {
+            var resolved = OrientationActionWindow.ResolveProfileFor(owner, profile, categories, [orientation], items[0].Name, SaveProfileChanges);
+            if (resolved is null) return;
+            profile = resolved;
+        }
+
+        var resolver = new DestinationResolver();
+        foreach (var item in items)
+        {
+            if (dialog.SelectedCategory is { } category) item.ManualCategoryId = category.Id;
+            if (dialog.SelectedOrientation is { } chosen)
+            {
+                item.Orientation = chosen;
+                item.OrientationIsManual = true;
+                item.OrientationPending = false;
+            }
+
+            var resolution = resolver.Resolve(new DestinationResolutionInput
+            {
+                FileName = item.Name,
+                SourceFolderPath = item.SourceFolderPath,
+                FileDate = item.FileDate,
+                Orientation = item.Orientation,
+                Place = item.Place,
+            }, profile, categories, importTime, item.ManualCategoryId);
+            item.DestinationPath = resolution.FinalPath;
+            item.CategoryDisplay = resolution.CategoryDisplay;
+        }
+
+        RefreshFilterChoices();
+        _logService.Log($"Destino alterado manualmente para {items.Count} arquivo(s).");
     }
 
     // ===== Perfis =====
@@ -312,6 +493,7 @@ public partial class MainViewModel : ObservableObject
                 {
                     var result = await _discoveryService.DiscoverAsync(SelectedProfile, Categories.ToList(), effectiveDateFilter);
                     _discoveredItems = result.Items;
+                    ShowFoundFiles();
                     _lastImportTime = result.ImportTime;
                     HasDiscoveryResult = result.Items.Count > 0;
 
@@ -546,6 +728,7 @@ public partial class MainViewModel : ObservableObject
 
     /// <summary>Persiste quaisquer alterações no perfil atual (orientações ajustadas manualmente pelo usuário na pré-visualização
     /// ou na tela de resultado) na configuração.</summary>
+    [RelayCommand]
     public void SaveProfileChanges()
     {
         UpdateSummary();
@@ -737,6 +920,7 @@ public partial class MainViewModel : ObservableObject
         if (deleted.Count > 0)
         {
             _discoveredItems = _discoveredItems.Where(i => !deleted.Contains(i)).ToList();
+            ShowFoundFiles();
             HasDiscoveryResult = _discoveredItems.Count > 0;
         }
 
@@ -781,12 +965,11 @@ public partial class MainViewModel : ObservableObject
 
     private void SaveAndReport()
     {
-        var config = new AppConfig
-        {
-            LastUsedProfileId = SelectedProfile?.Id,
-            Categories = Categories.ToList(),
-            Profiles = Profiles.ToList(),
-        };
+        // Carrega, altera e grava: o mesmo arquivo guarda as configurações do Wi-Fi e da conexão.
+        var config = _configService.Load();
+        config.LastUsedProfileId = SelectedProfile?.Id;
+        config.Categories = Categories.ToList();
+        config.Profiles = Profiles.ToList();
         _configService.Save(config);
         StatusMessage = $"Configuração salva às {DateTime.Now:HH:mm:ss} ({ConfigFilePath})";
     }
