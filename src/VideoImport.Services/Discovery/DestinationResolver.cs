@@ -23,6 +23,16 @@ public record DestinationResolutionInput
 
     /// <summary>Local textual do item; <c>null</c> quando desconhecido.</summary>
     public PlaceInfo? Place { get; init; }
+
+    /// <summary>A entrada de um arquivo encontrado, com a orientação e o local que ele tem agora.</summary>
+    public static DestinationResolutionInput From(TransferItem item) => new()
+    {
+        FileName = item.Name,
+        SourceFolderPath = item.SourceFolderPath,
+        FileDate = item.FileDate,
+        Orientation = item.Orientation,
+        Place = item.Place,
+    };
 }
 
 /// <summary>

@@ -69,14 +69,7 @@ public class FileDiscoveryService
 
                 await ReadMetadataAsync(item, profile, provider, locationResolver, cancellationToken);
 
-                var resolution = _resolver.Resolve(new DestinationResolutionInput
-                {
-                    FileName = item.Name,
-                    SourceFolderPath = item.SourceFolderPath,
-                    FileDate = item.FileDate,
-                    Orientation = item.Orientation,
-                    Place = item.Place,
-                }, profile, categories, importTime);
+                var resolution = _resolver.Resolve(DestinationResolutionInput.From(item), profile, categories, importTime);
                 item.DestinationPath = resolution.FinalPath;
                 item.CategoryDisplay = resolution.CategoryDisplay;
                 if (resolution.UsedFallbackDate) fallbackDates++;

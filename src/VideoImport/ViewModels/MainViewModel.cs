@@ -409,14 +409,7 @@ public partial class MainViewModel : ObservableObject
                 item.OrientationPending = false;
             }
 
-            var resolution = resolver.Resolve(new DestinationResolutionInput
-            {
-                FileName = item.Name,
-                SourceFolderPath = item.SourceFolderPath,
-                FileDate = item.FileDate,
-                Orientation = item.Orientation,
-                Place = item.Place,
-            }, profile, categories, importTime, item.ManualCategoryId);
+            var resolution = resolver.Resolve(DestinationResolutionInput.From(item), profile, categories, importTime, item.ManualCategoryId);
             item.DestinationPath = resolution.FinalPath;
             item.CategoryDisplay = resolution.CategoryDisplay;
         }
