@@ -244,8 +244,8 @@ public partial class ConnectViewModel : ObservableObject, IDisposable
         _reconciler = new VideoImport.Services.Connect.Recovery.ConnectSessionReconciler(_database, _storageManager);
         _mdnsService = new VideoImport.Services.Connect.Discovery.MdnsDiscoveryService();
         ProfilesVm = new ConnectProfilesViewModel(_configService, null,
-            () => MainWindowViewModel()?.EditProfileCommand.Execute(null),
-            () => MainWindowViewModel()?.NewProfileCommand.Execute(null));
+            () => RunInMainWindow(vm => vm.EditProfileCommand),
+            () => RunInMainWindow(vm => vm.NewProfileCommand));
         ReceivingVm = new ConnectReceivingViewModel(_eventHub, _sessionManager, _importService, _storageManager, () => GetExposedProfiles(), () => GetCategories(), _clipboardWriter, _urlOpener);
         HistoryVm = new ConnectHistoryViewModel(_database, _clipboardWriter, _urlOpener);
 
@@ -266,9 +266,12 @@ public partial class ConnectViewModel : ObservableObject, IDisposable
         HistoryVm.LoadHistoryAsync();
     }
 
-    /// <summary>O editor de perfis existe na janela principal.</summary>
-    private static MainViewModel? MainWindowViewModel() =>
-        System.Windows.Application.Current?.MainWindow?.DataContext as MainViewModel;
+    /// <summary>O editor de perfis existe na janela principal: ela é mostrada (pode estar na bandeja) e o comando roda nela.</summary>
+    private static void RunInMainWindow(Func<MainViewModel, System.Windows.Input.ICommand> command)
+    {
+        App.Current.ShowMainWindow();
+        if (App.Current.MainWindow?.DataContext is MainViewModel vm) command(vm).Execute(null);
+    }
 
     private void RunOnUi(Action action)
     {
