@@ -12,7 +12,7 @@ public class ConnectRecoveryTests
         "", null, null, false, DateTime.UtcNow);
 
     [Fact]
-    public async Task After_a_stop_mid_transfer_a_kept_part_is_interrupted_and_a_file_already_imported_is_verified()
+    public async Task After_a_stop_mid_transfer_a_kept_part_is_interrupted_a_file_already_imported_is_verified_and_a_skip_stays()
     {
         await using var host = new ConnectHost();
         await host.Database.InitializeAsync();
@@ -20,7 +20,7 @@ public class ConnectRecoveryTests
         await host.Database.CreateSessionAsync(session);
         var partial = new byte[] { 1, 2, 3, 4 };
         var imported = new byte[] { 9, 8, 7 };
-        await host.Database.AddFilesToSessionAsync("s1", [File("s1", "half", partial), File("s1", "done", imported)]);
+        await host.Database.AddFilesToSessionAsync("s1", [File("s1", "half", partial), File("s1", "done", imported), File("s1", "skip", partial)]);
 
         // "half" stopped after its first chunk; "done" was copied to its destination before the state was recorded.
         var written = await host.Storage.WriteChunkAsync("s1", "half", 0, new MemoryStream(partial[..2]), 2, null);
@@ -28,6 +28,10 @@ public class ConnectRecoveryTests
         var destination = host.Temp.Write("Videos/done.mp4", imported);
         await host.Database.UpdateFileStateAsync("s1", "done", ConnectFileTransferState.Importing,
             destinationRef: "done.mp4", plannedDestinationFolder: Path.GetDirectoryName(destination));
+        // "skip" was left out by the duplicate policy: another file stands under its name.
+        host.Temp.Write("Videos/skip.mp4", "outro");
+        await host.Database.UpdateFileStateAsync("s1", "skip", ConnectFileTransferState.Skipped,
+            destinationRef: "skip.mp4", plannedDestinationFolder: Path.GetDirectoryName(destination));
 
         var report = await host.Reconciler.ReconcileAsync();
 
@@ -37,6 +41,7 @@ public class ConnectRecoveryTests
         Assert.True(System.IO.File.Exists(host.Storage.GetPartFilePath("s1", "half")), "a parte fica para o celular retomar");
         Assert.Equal(ConnectFileTransferState.ImportedVerified, files["done"].TransferState);
         Assert.Equal(destination, files["done"].FinalDestinationPath);
+        Assert.Equal(ConnectFileTransferState.Skipped, files["skip"].TransferState);
         Assert.Equal(ConnectSessionState.Completed, (await host.Database.GetSessionAsync("s1"))!.State);
     }
 

@@ -26,6 +26,7 @@ public sealed class ConnectSessionReconciler : IConnectSessionReconciler
         => state is ConnectFileTransferState.Failed
             or ConnectFileTransferState.Cancelled
             or ConnectFileTransferState.Interrupted
+            or ConnectFileTransferState.Skipped
             or ConnectFileTransferState.ImportedVerified;
 
     public async Task<ConnectReconciliationReport> ReconcileAsync(CancellationToken cancellationToken = default)
