@@ -1,5 +1,6 @@
 using VideoImport.Models;
 using VideoImport.Services.Sources;
+using VideoImport.Services.Validation;
 
 namespace VideoImport.Services.Deletion;
 
@@ -12,6 +13,8 @@ public sealed record DeletionResult(IReadOnlyList<TransferItem> Deleted, IReadOn
 /// </summary>
 public class DeletionService
 {
+    private readonly SizeExistenceValidator _copyCheck = new();
+
     public async Task<DeletionResult> DeleteValidatedAsync(IReadOnlyList<TransferItem> items, ISourceProvider provider,
         Action<string> log, CancellationToken cancellationToken = default)
     {
@@ -21,11 +24,11 @@ public class DeletionService
         foreach (var item in items.Where(i => i.Status == TransferStatus.Validated))
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var copy = new FileInfo(item.EffectiveDestinationPath);
-            if (!copy.Exists || copy.Length != item.SizeBytes)
+            var copy = await _copyCheck.ValidateAsync(item.EffectiveDestinationPath, item.SizeBytes, cancellationToken);
+            if (!copy.Success)
             {
                 failed.Add(item);
-                log($"Mantido na origem (a cópia não está mais no destino com o mesmo tamanho): {item.Name}");
+                log($"Mantido na origem ({copy.FailureReason}): {item.Name}");
                 continue;
             }
 
