@@ -45,6 +45,11 @@ public partial class App : Application
         ApplyStartWithWindows();
 
         Connect = new ConnectViewModel();
+        // Com a janela Connect aberta ela mesma mostra a aba "Recebendo"; sem ela, abre-se a tela de recebimento.
+        Connect.AutoOpenReceivingRequested += vm =>
+        {
+            if (ConnectWindow.CurrentActiveWindow is null) ConnectWindow.ShowReceivingWindow(vm);
+        };
         _tray = new TrayIconController(this);
 
         var main = new MainWindow();

@@ -16,8 +16,8 @@ public class ConnectRecoveryTests
     {
         await using var host = new ConnectHost();
         await host.Database.InitializeAsync();
-        var session = new ConnectSessionRecord("s1", "pixel", "p", ConnectSessionState.Receiving, DateTime.UtcNow, DateTime.UtcNow, 0, 0);
-        await host.Database.CreateSessionAsync(session);
+        foreach (var id in new[] { "s1", "s2" })
+            await host.Database.CreateSessionAsync(new ConnectSessionRecord(id, "pixel", "p", ConnectSessionState.Receiving, DateTime.UtcNow, DateTime.UtcNow, 0, 0));
         var partial = new byte[] { 1, 2, 3, 4 };
         var imported = new byte[] { 9, 8, 7 };
         await host.Database.AddFilesToSessionAsync("s1", [File("s1", "half", partial), File("s1", "done", imported), File("s1", "skip", partial)]);
@@ -33,16 +33,21 @@ public class ConnectRecoveryTests
         await host.Database.UpdateFileStateAsync("s1", "skip", ConnectFileTransferState.Skipped,
             destinationRef: "skip.mp4", plannedDestinationFolder: Path.GetDirectoryName(destination));
 
+        // "s2" only had a skipped file: nothing is left to send.
+        await host.Database.AddFilesToSessionAsync("s2", [File("s2", "skip", partial)]);
+        await host.Database.UpdateFileStateAsync("s2", "skip", ConnectFileTransferState.Skipped);
+
         var report = await host.Reconciler.ReconcileAsync();
 
-        Assert.Equal((1, 1, 1, 0), (report.SessionsUpdated, report.Verified, report.Interrupted, report.Failed));
+        Assert.Equal((2, 1, 1, 0), (report.SessionsUpdated, report.Verified, report.Interrupted, report.Failed));
         var files = (await host.Database.GetFilesForSessionAsync("s1")).ToDictionary(f => f.FileId);
         Assert.Equal(ConnectFileTransferState.Interrupted, files["half"].TransferState);
         Assert.True(System.IO.File.Exists(host.Storage.GetPartFilePath("s1", "half")), "a parte fica para o celular retomar");
         Assert.Equal(ConnectFileTransferState.ImportedVerified, files["done"].TransferState);
         Assert.Equal(destination, files["done"].FinalDestinationPath);
         Assert.Equal(ConnectFileTransferState.Skipped, files["skip"].TransferState);
-        Assert.Equal(ConnectSessionState.Completed, (await host.Database.GetSessionAsync("s1"))!.State);
+        Assert.Equal(ConnectSessionState.Interrupted, (await host.Database.GetSessionAsync("s1"))!.State);
+        Assert.Equal(ConnectSessionState.Completed, (await host.Database.GetSessionAsync("s2"))!.State);
     }
 
     [Fact]

@@ -26,7 +26,7 @@ public sealed partial class ConnectReceivingViewModel : ObservableObject, IDispo
     private readonly Func<IReadOnlyList<DeviceProfile>> _profilesProvider;
     private readonly Func<IReadOnlyList<Category>> _categoriesProvider;
     private readonly Action<string> _clipboardWriter;
-    private readonly Action<string> _folderOpener;
+    private readonly Action<string>? _folderOpener;
     private readonly Dispatcher _dispatcher = Dispatcher.CurrentDispatcher;
     private ConnectSessionRecord? _session;
 
@@ -53,7 +53,7 @@ public sealed partial class ConnectReceivingViewModel : ObservableObject, IDispo
         Func<IReadOnlyList<DeviceProfile>> profilesProvider,
         Func<IReadOnlyList<Category>> categoriesProvider,
         Action<string> clipboardWriter,
-        Action<string> folderOpener)
+        Action<string>? folderOpener = null)
     {
         _eventHub = eventHub;
         _sessionManager = sessionManager;

@@ -135,6 +135,10 @@ public partial class ConnectViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private string interfaceDiagnostics = "";
 
+    /// <summary>"Iniciar com o Windows (na bandeja)": grava <see cref="VideoImport.Models.AppConfig.ConnectStartWithWindows"/>.</summary>
+    [ObservableProperty]
+    private bool startWithWindows;
+
     public bool CanEditSettings => !IsServerRunning;
 
     public string ToggleButtonText => IsServerRunning ? "Parar receptor" : "Iniciar receptor";
@@ -178,9 +182,11 @@ public partial class ConnectViewModel : ObservableObject, IDisposable
 
             var exposedIds = new System.Collections.Generic.HashSet<string>(
                 config.WifiExposedProfileIds ?? new System.Collections.Generic.List<string>());
-            if (!string.IsNullOrWhiteSpace(config.WifiDefaultProfileId))
+            // Sem padrão salvo, vale o mesmo padrão que a aba "Perfis Wi-Fi" mostra: o primeiro perfil elegível.
+            var defaultId = (all.FirstOrDefault(p => p.Id == config.WifiDefaultProfileId) ?? all.FirstOrDefault())?.Id;
+            if (!string.IsNullOrWhiteSpace(defaultId))
             {
-                exposedIds.Add(config.WifiDefaultProfileId);
+                exposedIds.Add(defaultId);
             }
 
             return all.Where(p => exposedIds.Contains(p.Id)).ToList();
@@ -232,6 +238,7 @@ public partial class ConnectViewModel : ObservableObject, IDisposable
             ?? (url => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true }));
         _dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
         _preferredInterfaceId = LoadPreferredInterfaceId();
+        StartWithWindows = _configService.Load().ConnectStartWithWindows;
 
         _eventHub = new ConnectTransferEventHub();
         _certService = new TlsCertificateService();
@@ -246,8 +253,8 @@ public partial class ConnectViewModel : ObservableObject, IDisposable
         ProfilesVm = new ConnectProfilesViewModel(_configService, null,
             () => RunInMainWindow(vm => vm.EditProfileCommand),
             () => RunInMainWindow(vm => vm.NewProfileCommand));
-        ReceivingVm = new ConnectReceivingViewModel(_eventHub, _sessionManager, _importService, _storageManager, () => GetExposedProfiles(), () => GetCategories(), _clipboardWriter, _urlOpener);
-        HistoryVm = new ConnectHistoryViewModel(_database, _clipboardWriter, _urlOpener);
+        ReceivingVm = new ConnectReceivingViewModel(_eventHub, _sessionManager, _importService, _storageManager, () => GetExposedProfiles(), () => GetCategories(), _clipboardWriter);
+        HistoryVm = new ConnectHistoryViewModel(_database, _clipboardWriter);
 
         _eventHub.SessionCreated += OnEventHubSessionCreated;
         WireLifecycleEvents();
@@ -506,6 +513,7 @@ public partial class ConnectViewModel : ObservableObject, IDisposable
         _runningInterface = iface;
         EffectivePort = port;
         RememberLastPort(port);
+        RememberLastInterface(iface.Id);
         IsServerRunning = true;
 
         var suffix = port != Port ? $" (a porta {Port} estava ocupada; usando a porta {port})" : "";
@@ -561,8 +569,8 @@ public partial class ConnectViewModel : ObservableObject, IDisposable
         if (!IsServerRunning || iface is null || _tlsIdentity is null) return;
 
         var address = $"{iface.Address}:{EffectivePort}";
-        var qrPayload = _pairingManager.GenerateQrPairing("vi-desktop", PcName, new[] { address }, _tlsIdentity.SpkiSha256Base64);
-        var manualPayload = _pairingManager.GenerateManualPairing("vi-desktop", PcName, new[] { address }, _tlsIdentity.SpkiSha256Hex, FormattedFingerprint);
+        var qrPayload = _pairingManager.GenerateQrPairing(DesktopId, PcName, new[] { address }, _tlsIdentity.SpkiSha256Base64);
+        var manualPayload = _pairingManager.GenerateManualPairing(DesktopId, PcName, new[] { address }, _tlsIdentity.SpkiSha256Hex, FormattedFingerprint);
 
         _currentPairingSecret = qrPayload.PairingSecret;
         ManualPinCode = manualPayload.ShortCode;
@@ -817,14 +825,37 @@ public partial class ConnectViewModel : ObservableObject, IDisposable
         _portChosenManually = true;
     }
 
-    partial void OnSelectedInterfaceChanged(VideoImport.Services.Connect.Hosting.NetworkInterfaceCandidate? value)
+    /// <summary>Grava a escolha e a aplica no registro como o App faz a cada início.</summary>
+    partial void OnStartWithWindowsChanged(bool value)
     {
-        if (_suppressSave || value is null) return;
-        _preferredInterfaceId = value.Id;
         try
         {
             var config = _configService.Load();
-            config.ConnectLastInterfaceId = value.Id;
+            if (config.ConnectStartWithWindows == value) return;
+            config.ConnectStartWithWindows = value;
+            _configService.Save(config);
+            new VideoImport.Services.Shell.StartupRegistration(new VideoImport.Services.Shell.RegistryRunKeyStore(), Environment.ProcessPath!).SetEnabled(value);
+        }
+        catch (Exception ex)
+        {
+            SetStatus("Não foi possível alterar o início com o Windows: " + ex.Message, isError: true);
+        }
+    }
+
+    partial void OnSelectedInterfaceChanged(VideoImport.Services.Connect.Hosting.NetworkInterfaceCandidate? value)
+    {
+        if (_suppressSave || value is null) return;
+        RememberLastInterface(value.Id);
+    }
+
+    /// <summary>Grava a interface escolhida (ou em que o receptor subiu) para a próxima ativação e o início automático.</summary>
+    private void RememberLastInterface(string interfaceId)
+    {
+        _preferredInterfaceId = interfaceId;
+        try
+        {
+            var config = _configService.Load();
+            config.ConnectLastInterfaceId = interfaceId;
             _configService.Save(config);
         }
         catch (Exception)

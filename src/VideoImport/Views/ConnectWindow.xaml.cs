@@ -53,18 +53,24 @@ public partial class ConnectWindow : Window
             }
             else
             {
-                if (_autoReceivingWindow is null || !_autoReceivingWindow.IsLoaded)
-                {
-                    _autoReceivingWindow = new ReceivingWindow(receivingVm);
-                    _autoReceivingWindow.ShowActivated = false;
-                    _autoReceivingWindow.Show();
-                }
-                else
-                {
-                    _autoReceivingWindow.Activate();
-                }
+                ShowReceivingWindow(receivingVm);
             }
         });
+    }
+
+    /// <summary>Abre (ou traz à frente) a tela de recebimento avulsa; o App a usa quando nenhuma janela Connect está aberta.</summary>
+    public static void ShowReceivingWindow(ConnectReceivingViewModel receivingVm)
+    {
+        if (_autoReceivingWindow is null || !_autoReceivingWindow.IsLoaded)
+        {
+            _autoReceivingWindow = new ReceivingWindow(receivingVm);
+            _autoReceivingWindow.ShowActivated = false;
+            _autoReceivingWindow.Show();
+        }
+        else
+        {
+            _autoReceivingWindow.Activate();
+        }
     }
 
     private void CloseButton_Click(object sender, RoutedEventArgs e)

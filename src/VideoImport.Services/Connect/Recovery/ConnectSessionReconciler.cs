@@ -78,7 +78,8 @@ public sealed class ConnectSessionReconciler : IConnectSessionReconciler
             return ConnectSessionState.Cancelled;
         }
 
-        if (files.Count <= 0 || !files.All(f => IsTerminal(f.TransferState)))
+        if (files.Count <= 0 || !files.All(f => IsTerminal(f.TransferState))
+            || files.Any(f => f.TransferState == ConnectFileTransferState.Interrupted))
         {
             return ConnectSessionState.Interrupted;
         }
