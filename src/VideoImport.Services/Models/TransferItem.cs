@@ -29,6 +29,8 @@ public partial class TransferItem : ObservableObject
     // --- editáveis ---
     public string SizeDisplay => ByteSizeFormatter.Format(SizeBytes);
     public string DateDisplay => FileDate?.ToString("dd/MM/yyyy HH:mm") ?? "(desconhecida)";
+    /// <summary>"Photo" ou "Video", pelo nome do arquivo (coluna "Tipo").</summary>
+    public string MediaType => VideoImport.Services.Media.LocationReader.IsPhoto(Name) ? "Photo" : "Video";
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(OrientationDisplay))]

@@ -277,7 +277,7 @@ public partial class ConnectViewModel : ObservableObject, IDisposable
     private static void RunInMainWindow(Func<MainViewModel, System.Windows.Input.ICommand> command)
     {
         App.Current.ShowMainWindow();
-        if (App.Current.MainWindow?.DataContext is MainViewModel vm) command(vm).Execute(null);
+        if (App.Current.MainWindow?.DataContext is MainViewModel vm && command(vm).CanExecute(null)) command(vm).Execute(null);
     }
 
     private void RunOnUi(Action action)

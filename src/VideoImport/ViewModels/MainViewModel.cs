@@ -834,6 +834,8 @@ public partial class MainViewModel : ObservableObject
         copyProfile.DestinationRoot = destinationFolder;
         copyProfile.DestinationStructure = "";
 
+        // A cópia avulsa não muda o destino planejado da transferência principal: ele volta depois dela.
+        var before = items.Select(i => (i.DestinationPath, i.FinalDestinationPath, i.Status, i.ErrorMessage)).ToList();
         foreach (var item in items)
         {
             item.DestinationPath = Path.Combine(destinationFolder, item.Name);
@@ -854,9 +856,11 @@ public partial class MainViewModel : ObservableObject
         var run = await RunTransferWithRetryAsync(copyProfile, items, progress, _transferCts.Token);
         IsTransferring = false;
 
-        if (run is null) return;
         var validatedCount = items.Count(i => i.Status == TransferStatus.Validated);
         var failedCount = items.Count(i => i.Status == TransferStatus.Failed);
+        for (var i = 0; i < items.Count; i++)
+            (items[i].DestinationPath, items[i].FinalDestinationPath, items[i].Status, items[i].ErrorMessage) = before[i];
+        if (run is null) return;
         var outcome = run.WasCancelled
             ? $"Cópia cancelada. {validatedCount} arquivo(s) já haviam sido copiados e validados."
             : $"{validatedCount} de {items.Count} arquivo(s) copiado(s) e validado(s) em \"{destinationFolder}\".{(failedCount > 0 ? $" {failedCount} falharam (veja o log)." : "")}";
