@@ -1,4 +1,6 @@
 using System.Security.Cryptography;
+using VideoImport.Models;
+using VideoImport.Services.Connect.Events;
 using VideoImport.Services.Connect.Models;
 using VideoImport.Services.Connect.Security;
 
@@ -7,7 +9,7 @@ namespace VideoImport.Tests;
 public class ConnectRecoveryTests
 {
     private static ConnectFileRecord File(string sessionId, string fileId, byte[] data) => new(
-        sessionId, fileId, fileId + ".mp4", data.Length, "video/mp4", new DateTime(2026, 6, 1, 0, 0, 0, DateTimeKind.Utc), "MediaStore", 0,
+        sessionId, fileId, fileId + ".mp4", data.Length, "video/mp4", new DateTime(2026, 6, 1, 12, 0, 0, DateTimeKind.Utc), "MediaStore", 0,
         "DCIM", "p", Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant(), null, 0, ConnectFileTransferState.Pending,
         "", null, null, false, DateTime.UtcNow);
 
@@ -48,6 +50,46 @@ public class ConnectRecoveryTests
         Assert.Equal(ConnectFileTransferState.Skipped, files["skip"].TransferState);
         Assert.Equal(ConnectSessionState.Interrupted, (await host.Database.GetSessionAsync("s1"))!.State);
         Assert.Equal(ConnectSessionState.Completed, (await host.Database.GetSessionAsync("s2"))!.State);
+    }
+
+    [Fact]
+    public async Task A_conflict_under_an_ask_profile_waits_then_overwrite_replaces_rename_keeps_both_and_skip_keeps_the_old_file()
+    {
+        await using var host = new ConnectHost();
+        await host.Database.InitializeAsync();
+        var profile = new DeviceProfile
+        {
+            Name = "Arquivo", DestinationRoot = host.Temp["Videos"], DestinationStructure = "{Data}", DuplicatePolicy = DuplicatePolicy.Ask,
+        };
+        host.Profiles.Add(profile);
+        await host.Database.CreateSessionAsync(new ConnectSessionRecord("s1", "pixel", profile.Id, ConnectSessionState.Receiving, DateTime.UtcNow, DateTime.UtcNow, 0, 0));
+        var received = new byte[] { 5, 6, 7, 8, 9 };
+        var ids = new[] { "sobrescrever", "renomear", "ignorar" };
+        await host.Database.AddFilesToSessionAsync("s1", ids.Select(id => File("s1", id, received)));
+        string Destination(string name) => host.Temp[Path.Combine("Videos", "2026-06-01", name)];
+        foreach (var id in ids)
+        {
+            host.Temp.Write(Path.Combine("Videos", "2026-06-01", id + ".mp4"), "antigo");
+            await host.Storage.WriteChunkAsync("s1", id, 0, new MemoryStream(received), received.Length, null);
+            await host.Import.ImportSingleFileAsync("s1", "pixel", id, profile, host.Categories);
+        }
+
+        Assert.All(await host.Database.GetFilesForSessionAsync("s1"), f => Assert.Equal(ConnectFileTransferState.Conflicted, f.TransferState));
+
+        foreach (var (id, action) in ids.Zip([ConflictResolutionAction.Overwrite, ConflictResolutionAction.Rename, ConflictResolutionAction.Skip]))
+            await host.Import.ResolveConflictAsync("s1", id, action, () => host.Profiles, () => host.Categories);
+
+        var files = (await host.Database.GetFilesForSessionAsync("s1")).ToDictionary(f => f.FileId);
+        Assert.Equal(received, System.IO.File.ReadAllBytes(Destination("sobrescrever.mp4")));
+        Assert.False(System.IO.File.Exists(Destination("sobrescrever (1).mp4")));
+        Assert.Equal((ConnectFileTransferState.ImportedVerified, "IMPORTED_VERIFIED"), (files["sobrescrever"].TransferState, files["sobrescrever"].ImportState));
+        Assert.Equal(received, System.IO.File.ReadAllBytes(Destination("renomear (1).mp4")));
+        Assert.Equal("antigo", System.IO.File.ReadAllText(Destination("renomear.mp4")));
+        Assert.Equal("RENAMED_ON_CONFLICT", files["renomear"].ImportState);
+        Assert.Equal("antigo", System.IO.File.ReadAllText(Destination("ignorar.mp4")));
+        Assert.Equal(ConnectFileTransferState.Skipped, files["ignorar"].TransferState);
+        Assert.False(System.IO.File.Exists(host.Storage.GetPartFilePath("s1", "ignorar")));
+        Assert.Equal(ConnectSessionState.Completed, (await host.Database.GetSessionAsync("s1"))!.State);
     }
 
     [Fact]

@@ -102,7 +102,8 @@ public class WifiImportService : IWifiImportService
         string fileId,
         DeviceProfile profile,
         IReadOnlyList<Category> categories,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        Func<string, DuplicateUserChoice>? askUser = null)
     {
         var session = await _database.GetSessionAsync(sessionId, cancellationToken);
         if (session == null || session.State == ConnectSessionState.Cancelled)
@@ -157,7 +158,7 @@ public class WifiImportService : IWifiImportService
                 return;
             }
 
-            if (profile.DuplicatePolicy == DuplicatePolicy.Ask)
+            if (profile.DuplicatePolicy == DuplicatePolicy.Ask && askUser == null)
             {
                 await _database.UpdateFileStateAsync(
                     sessionId,
@@ -250,7 +251,7 @@ public class WifiImportService : IWifiImportService
             new[] { transferItem },
             new Progress<TransferProgress>(),
             _ => { },
-            null,
+            askUser!,
             cancellationToken);
 
         switch (transferItem.Status)
@@ -383,7 +384,7 @@ public class WifiImportService : IWifiImportService
             DestinationRoot = profile.DestinationRoot,
             DestinationStructure = profile.DestinationStructure,
             DateSource = profile.DateSource,
-            DuplicatePolicy = DuplicatePolicy.Rename,
+            DuplicatePolicy = action == ConflictResolutionAction.Overwrite ? DuplicatePolicy.Ask : DuplicatePolicy.Rename,
             DefaultCategoryId = profile.DefaultCategoryId,
             DestinationRules = profile.DestinationRules,
             SourceType = profile.SourceType
@@ -395,7 +396,8 @@ public class WifiImportService : IWifiImportService
             fileId,
             modifiedProfile,
             categories,
-            cancellationToken);
+            cancellationToken,
+            action == ConflictResolutionAction.Overwrite ? _ => DuplicateUserChoice.Overwrite : null);
     }
 
     private async Task CheckAndCompleteSessionAsync(string sessionId, CancellationToken cancellationToken)
