@@ -22,7 +22,7 @@ public class ConnectRecoveryTests
             await host.Database.CreateSessionAsync(new ConnectSessionRecord(id, "pixel", "p", ConnectSessionState.Receiving, DateTime.UtcNow, DateTime.UtcNow, 0, 0));
         var partial = new byte[] { 1, 2, 3, 4 };
         var imported = new byte[] { 9, 8, 7 };
-        await host.Database.AddFilesToSessionAsync("s1", [File("s1", "half", partial), File("s1", "done", imported), File("s1", "skip", partial)]);
+        await host.Database.AddFilesToSessionAsync("s1", [File("s1", "half", partial), File("s1", "done", imported), File("s1", "skip", partial), File("s1", "written", partial)]);
 
         // "half" stopped after its first chunk; "done" was copied to its destination before the state was recorded.
         var written = await host.Storage.WriteChunkAsync("s1", "half", 0, new MemoryStream(partial[..2]), 2, null);
@@ -30,6 +30,9 @@ public class ConnectRecoveryTests
         var destination = host.Temp.Write("Videos/done.mp4", imported);
         await host.Database.UpdateFileStateAsync("s1", "done", ConnectFileTransferState.Importing,
             destinationRef: "done.mp4", plannedDestinationFolder: Path.GetDirectoryName(destination));
+        // "written" was written to its destination and stopped before its check.
+        var awaitingCheck = host.Temp.Write("Videos/written.mp4", partial);
+        await host.Database.UpdateFileStateAsync("s1", "written", ConnectFileTransferState.AwaitingVerification, finalDestinationPath: awaitingCheck);
         // "skip" was left out by the duplicate policy: another file stands under its name.
         host.Temp.Write("Videos/skip.mp4", "outro");
         await host.Database.UpdateFileStateAsync("s1", "skip", ConnectFileTransferState.Skipped,
@@ -41,12 +44,13 @@ public class ConnectRecoveryTests
 
         var report = await host.Reconciler.ReconcileAsync();
 
-        Assert.Equal((2, 1, 1, 0), (report.SessionsUpdated, report.Verified, report.Interrupted, report.Failed));
+        Assert.Equal((2, 2, 1, 0), (report.SessionsUpdated, report.Verified, report.Interrupted, report.Failed));
         var files = (await host.Database.GetFilesForSessionAsync("s1")).ToDictionary(f => f.FileId);
         Assert.Equal(ConnectFileTransferState.Interrupted, files["half"].TransferState);
         Assert.True(System.IO.File.Exists(host.Storage.GetPartFilePath("s1", "half")), "a parte fica para o celular retomar");
         Assert.Equal(ConnectFileTransferState.ImportedVerified, files["done"].TransferState);
         Assert.Equal(destination, files["done"].FinalDestinationPath);
+        Assert.Equal(ConnectFileTransferState.ImportedVerified, files["written"].TransferState);
         Assert.Equal(ConnectFileTransferState.Skipped, files["skip"].TransferState);
         Assert.Equal(ConnectSessionState.Interrupted, (await host.Database.GetSessionAsync("s1"))!.State);
         Assert.Equal(ConnectSessionState.Completed, (await host.Database.GetSessionAsync("s2"))!.State);

@@ -164,6 +164,19 @@ public class ConnectServerTests
     }
 
     [Fact]
+    public async Task Without_profiles_the_advertised_default_profile_opens_a_session()
+    {
+        await using var host = new ConnectHost();
+        await host.StartAsync();
+        var phone = await host.PairAsync("pixel");
+
+        var advertised = (await Json(await phone.GetAsync("/v1/profiles")))[0].GetProperty("id").GetString();
+        var created = await phone.PostAsJsonAsync("/v1/sessions", new { profileId = advertised });
+
+        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+    }
+
+    [Fact]
     public async Task The_reachability_probe_accepts_only_the_server_pin()
     {
         await using var host = new ConnectHost();

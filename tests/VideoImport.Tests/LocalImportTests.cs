@@ -95,6 +95,21 @@ public class LocalImportTests
     }
 
     [Fact]
+    public async Task The_wifi_inbox_lists_and_reads_the_part_files_of_every_session_folder()
+    {
+        using var temp = new TempFolder();
+        temp.Write("Incoming/s1/f1.part", "vídeo a");
+        temp.Write("Incoming/s2/f2.part", "vídeo bb");
+        var provider = new SourceProviderFactory(temp["Incoming"]).Create(new DeviceProfile { SourceType = SourceType.WifiInbox });
+
+        var files = await provider.ListFilesAsync(temp["Incoming"], CancellationToken.None);
+
+        Assert.Equal(["f1", "f2"], files.Select(f => f.Name).Order());
+        using var reader = new StreamReader(await provider.OpenReadAsync(files.Single(f => f.Name == "f1").SourceIdentifier, CancellationToken.None));
+        Assert.Equal("vídeo a", reader.ReadToEnd());
+    }
+
+    [Fact]
     public async Task Files_found_on_an_mtp_device_are_imported_the_same_way()
     {
         using var temp = new TempFolder();

@@ -125,6 +125,20 @@ public class MediaMetadataTests
     }
 
     [Fact]
+    public async Task A_page_that_is_not_json_is_a_failed_lookup_and_three_failures_pause_the_online_lookups()
+    {
+        var handler = new NominatimReply("<html>Entre na rede do hotel</html>");
+        var geocoder = new NominatimGeocoder(handler, cacheFilePath: null, minInterval: TimeSpan.Zero);
+
+        var results = new List<GeocodeResult>();
+        for (var i = 0; i < 4; i++)
+            results.Add(await geocoder.LookupAsync(new GeoCoordinate(-22.9 + i, -43.1), CancellationToken.None));
+
+        Assert.All(results, r => Assert.Equal(GeocodeStatus.Unavailable, r.Status));
+        Assert.Equal(3, handler.Requests.Count);
+    }
+
+    [Fact]
     public void An_imported_file_moves_when_its_orientation_is_set_by_hand_and_when_its_place_is_found()
     {
         using var temp = new TempFolder();

@@ -24,7 +24,7 @@ public class DestinationIndex
         var entries = new List<((string Extension, long Size), string Path)>();
         if (!string.IsNullOrWhiteSpace(destinationRoot) && Directory.Exists(destinationRoot))
         {
-            foreach (string file in Directory.EnumerateFiles(destinationRoot, "*", SearchOption.AllDirectories))
+            foreach (string file in Directory.EnumerateFiles(destinationRoot, "*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 }))
             {
                 long size;
                 try

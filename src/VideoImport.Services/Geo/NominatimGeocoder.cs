@@ -140,8 +140,8 @@ public sealed class NominatimGeocoder : IReverseGeocoder, IDisposable
             }
 
             string body = await response.Content.ReadAsStringAsync(cancellationToken);
-            _consecutiveFailures = 0;
             PlaceInfo place = ParsePlace(body);
+            _consecutiveFailures = 0;
             Cache(key, place); // "No place here" is a real answer and worth keeping.
             return ToResult(place);
         }
@@ -152,6 +152,10 @@ public sealed class NominatimGeocoder : IReverseGeocoder, IDisposable
         catch (HttpRequestException ex)
         {
             return RegisterFailure(ex.Message);
+        }
+        catch (JsonException)
+        {
+            return RegisterFailure("Nominatim respondeu sem JSON válido");
         }
         catch (TaskCanceledException)
         {

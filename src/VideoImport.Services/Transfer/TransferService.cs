@@ -203,9 +203,9 @@ public class TransferService
                     File.Delete(partial);
                     log($"Arquivo temporário abandonado removido: {Path.GetFileName(partial)}");
                 }
-                catch (IOException)
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
-                    // Parcial em uso por outro processo: mantém e segue.
+                    // Parcial em uso por outro processo ou sem permissão: mantém e segue.
                 }
             }
         }

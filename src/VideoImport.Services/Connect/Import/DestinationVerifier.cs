@@ -35,10 +35,7 @@ public sealed class DestinationVerifier
         string? suspectMismatch = null;
 
         // 1. The path that WE recorded (or rebuilt from the proposal + destination_ref).
-        var stored = file.TransferState == ConnectFileTransferState.AwaitingVerification
-            // The file was written but never finalized, so the stored path is not checked.
-            ? null
-            : BuildStoredDestination(file);
+        var stored = BuildStoredDestination(file);
         if (stored is not null && File.Exists(stored))
         {
             if (await HashMatchesAsync(stored, file.ExpectedSha256, cancellationToken))

@@ -85,7 +85,7 @@ public class WifiImportService : IWifiImportService
     }
 
     /// <inheritdoc />
-    public Task ImportSingleFileAsync(
+    public async Task ImportSingleFileAsync(
         string sessionId,
         string deviceId,
         string fileId,
@@ -93,7 +93,16 @@ public class WifiImportService : IWifiImportService
         IReadOnlyList<Category> categories,
         CancellationToken cancellationToken = default)
     {
-        return ImportSingleFileCoreAsync(sessionId, deviceId, fileId, profile, categories, cancellationToken);
+        using var sessionLock = await LockSessionAsync(sessionId, cancellationToken);
+        await ImportSingleFileCoreAsync(sessionId, deviceId, fileId, profile, categories, cancellationToken);
+    }
+
+    /// <summary>Holds the session's lock, the one the queued imports take, until the result is disposed.</summary>
+    private async Task<IDisposable> LockSessionAsync(string sessionId, CancellationToken cancellationToken)
+    {
+        var sem = _sessionLocks.GetOrAdd(sessionId, _ => new SemaphoreSlim(1, 1));
+        await sem.WaitAsync(cancellationToken);
+        return new SessionLock(sem);
     }
 
     private async Task ImportSingleFileCoreAsync(
@@ -340,6 +349,7 @@ public class WifiImportService : IWifiImportService
         Func<IReadOnlyList<Category>> categoriesProvider,
         CancellationToken cancellationToken = default)
     {
+        using var sessionLock = await LockSessionAsync(sessionId, cancellationToken);
         var session = await _database.GetSessionAsync(sessionId, cancellationToken);
         if (session == null || session.State == ConnectSessionState.Cancelled)
             return;
@@ -433,6 +443,7 @@ public class WifiImportService : IWifiImportService
         var files = await _database.GetFilesForSessionAsync(sessionId, cancellationToken);
         var toImport = files.Where(f => f.TransferState == ConnectFileTransferState.Verified).ToList();
 
+        using var sessionLock = await LockSessionAsync(sessionId, cancellationToken);
         foreach (var file in toImport)
         {
             if (cancellationToken.IsCancellationRequested) break;
@@ -644,5 +655,10 @@ public class WifiImportService : IWifiImportService
         }
 
         public override ISourceProvider Create(DeviceProfile profile) => _provider;
+    }
+
+    private sealed class SessionLock(SemaphoreSlim sem) : IDisposable
+    {
+        public void Dispose() => sem.Release();
     }
 }

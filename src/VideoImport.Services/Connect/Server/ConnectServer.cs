@@ -336,9 +336,9 @@ public class ConnectServer : IAsyncDisposable
             var idempotencyKey = ctx.Request.Headers["Idempotency-Key"].FirstOrDefault();
             var requestedProfileId = dto.ProfileId ?? "default";
 
-            // Validate the requested profile against current profiles if provider is available.
+            // Validate the requested profile against current profiles when the provider offers any (else "default" is advertised).
             var availableProfiles = _profilesProvider?.Invoke();
-            if (availableProfiles != null && !availableProfiles.Any(p => p.Id == requestedProfileId))
+            if (availableProfiles is { Count: > 0 } && !availableProfiles.Any(p => p.Id == requestedProfileId))
             {
                 return Results.Json(new
                 {
@@ -678,7 +678,16 @@ public class ConnectServer : IAsyncDisposable
             }
         });
 
-        await _app.StartAsync(cancellationToken);
+        try
+        {
+            await _app.StartAsync(cancellationToken);
+        }
+        catch
+        {
+            await _app.DisposeAsync();
+            _app = null;
+            throw;
+        }
         _isRunning = true;
     }
 
@@ -689,10 +698,10 @@ public class ConnectServer : IAsyncDisposable
         try
         {
             await _app.StopAsync(cancellationToken);
-            await _app.DisposeAsync();
         }
         finally
         {
+            await _app.DisposeAsync();
             _app = null;
             _isRunning = false;
         }

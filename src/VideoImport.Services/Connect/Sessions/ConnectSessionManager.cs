@@ -336,7 +336,9 @@ public sealed class ConnectSessionManager : IConnectSessionManager
         await _database.UpdateFileStateAsync(sessionId, fileId, ConnectFileTransferState.Verifying, cancellationToken: cancellationToken);
         _eventHub?.NotifyFileStateChanged(sessionId, fileId, ConnectFileTransferState.Verifying, null, null, null, file.PlannedDestinationFolder);
 
-        var (isMatch, failureReason) = await _storage.VerifyPartFileSha256Async(sessionId, fileId, clientSha256, file.SizeBytes, cancellationToken);
+        var (isMatch, failureReason) = !string.IsNullOrEmpty(file.ExpectedSha256) && !string.Equals(file.ExpectedSha256, clientSha256, StringComparison.OrdinalIgnoreCase)
+            ? (false, $"difere do hash do manifesto '{file.ExpectedSha256}'")
+            : await _storage.VerifyPartFileSha256Async(sessionId, fileId, clientSha256, file.SizeBytes, cancellationToken);
 
         if (!isMatch)
         {

@@ -11,7 +11,7 @@ public class WifiInboxSourceProvider : ISourceProvider
 
     public WifiInboxSourceProvider(string incomingBaseDir, IReadOnlyList<SourceFile>? explicitFiles = null)
     {
-        _allowedIncomingBaseDir = Path.GetFullPath(incomingBaseDir);
+        _allowedIncomingBaseDir = Path.TrimEndingDirectorySeparator(Path.GetFullPath(incomingBaseDir));
         _explicitFiles = explicitFiles;
     }
 
@@ -23,14 +23,14 @@ public class WifiInboxSourceProvider : ISourceProvider
         }
 
         string fullPath = Path.GetFullPath(string.IsNullOrWhiteSpace(folderPath) ? _allowedIncomingBaseDir : folderPath);
-        if (!fullPath.StartsWith(_allowedIncomingBaseDir, StringComparison.OrdinalIgnoreCase) ||
+        if (!(fullPath + Path.DirectorySeparatorChar).StartsWith(_allowedIncomingBaseDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
             !Directory.Exists(fullPath))
         {
             return Task.FromResult<IReadOnlyList<SourceFile>>(Array.Empty<SourceFile>());
         }
 
         var list = new List<SourceFile>();
-        foreach (var file in Directory.GetFiles(fullPath, "*.part", SearchOption.TopDirectoryOnly))
+        foreach (var file in Directory.GetFiles(fullPath, "*.part", SearchOption.AllDirectories))
         {
             var info = new FileInfo(file);
             list.Add(new SourceFile
@@ -70,7 +70,7 @@ public class WifiInboxSourceProvider : ISourceProvider
     private void ValidatePathSafety(string path)
     {
         string fullPath = Path.GetFullPath(path);
-        if (!fullPath.StartsWith(_allowedIncomingBaseDir, StringComparison.OrdinalIgnoreCase))
+        if (!fullPath.StartsWith(_allowedIncomingBaseDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidOperationException($"Acesso negado: o arquivo '{path}' está fora do diretório autorizado de recebimento Wi-Fi.");
         }
