@@ -108,7 +108,9 @@ namespace VideoImport.ViewModels
                 return;
             }
 
-            var files = await _database.GetFilesForSessionAsync(SelectedSession.SessionId);
+            var session = SelectedSession;
+            var files = await _database.GetFilesForSessionAsync(session.SessionId);
+            if (!ReferenceEquals(session, SelectedSession)) return;
             SessionFiles = new ObservableCollection<HistoryFileItemViewModel>(
                 files.Select(f => new HistoryFileItemViewModel(f, _clipboardWriter, _folderOpener)));
         }

@@ -165,7 +165,7 @@ namespace VideoImport.ViewModels
                 }
 
                 string? driveRoot = Path.GetPathRoot(rootPath);
-                if (!string.IsNullOrEmpty(driveRoot))
+                if (!string.IsNullOrEmpty(driveRoot) && !driveRoot.StartsWith(@"\\", StringComparison.Ordinal))
                 {
                     var drive = new DriveInfo(driveRoot);
                     if (drive.IsReady)

@@ -985,7 +985,9 @@ public partial class ConnectViewModel : ObservableObject, IDisposable
                 // Define a interface diretamente e sobe a partir dela: sem depender de
                 // seleção+re-ordenação assíncrona da lista de interfaces.
                 SelectedInterface = iface;
+                var portChosenManually = _portChosenManually;
                 Port = decision.Port;
+                _portChosenManually = portChosenManually;
                 await StartServerAsync();
                 break;
             case VideoImport.Services.Connect.Lifecycle.AutoStartOutcome.InterfaceMissing:
@@ -1012,10 +1014,16 @@ public partial class ConnectViewModel : ObservableObject, IDisposable
     /// <summary>Grava a última porta usada pelo receptor sem depender de um clique do usuário.</summary>
     private void RememberLastPort(int port)
     {
-        var config = _configService.Load();
-        if (config.ConnectLastPort == port) return;
-        config.ConnectLastPort = port;
-        _configService.Save(config);
+        try
+        {
+            var config = _configService.Load();
+            if (config.ConnectLastPort == port) return;
+            config.ConnectLastPort = port;
+            _configService.Save(config);
+        }
+        catch (Exception)
+        {
+        }
     }
 
     public void Dispose()

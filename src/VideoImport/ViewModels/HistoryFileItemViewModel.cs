@@ -67,7 +67,7 @@ namespace VideoImport.ViewModels
         [RelayCommand]
         public void OpenFolder()
         {
-            var path = FinalDestinationPath ?? PlannedDestinationFolder;
+            var path = string.IsNullOrWhiteSpace(FinalDestinationPath) ? PlannedDestinationFolder : FinalDestinationPath;
             if (!string.IsNullOrWhiteSpace(path))
             {
                 _folderOpener?.Invoke(path);
@@ -77,7 +77,7 @@ namespace VideoImport.ViewModels
         [RelayCommand]
         public void CopyPath()
         {
-            var path = FinalDestinationPath ?? PlannedDestinationFolder;
+            var path = string.IsNullOrWhiteSpace(FinalDestinationPath) ? PlannedDestinationFolder : FinalDestinationPath;
             if (!string.IsNullOrWhiteSpace(path))
             {
                 _clipboardWriter?.Invoke(path);

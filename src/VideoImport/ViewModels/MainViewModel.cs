@@ -80,6 +80,7 @@ public partial class MainViewModel : ObservableObject
     [NotifyCanExecuteChangedFor(nameof(NewProfileCommand))]
     [NotifyCanExecuteChangedFor(nameof(ManageCategoriesCommand))]
     [NotifyCanExecuteChangedFor(nameof(ShowLastResultCommand))]
+    [NotifyCanExecuteChangedFor(nameof(DownloadSelectedFilesCommand))]
     private bool isTransferring;
 
     [ObservableProperty]
@@ -347,7 +348,7 @@ public partial class MainViewModel : ObservableObject
     private List<TransferItem> CheckedFiles() => _discoveredItems.Where(i => i.IsSelected).ToList();
 
     /// <summary>Copia os arquivos marcados para uma pasta escolhida agora, sem excluir nada da origem.</summary>
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(NotTransferring))]
     private async Task DownloadSelectedFilesAsync()
     {
         var items = CheckedFiles();

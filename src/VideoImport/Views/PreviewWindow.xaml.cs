@@ -59,8 +59,11 @@ public partial class PreviewWindow : Window
 
     private void Stop_Click(object sender, RoutedEventArgs e) => Player.Stop();
 
-    private async void CopyToFolder_Click(object sender, RoutedEventArgs e) =>
+    private async void CopyToFolder_Click(object sender, RoutedEventArgs e)
+    {
+        if (!_vm.DownloadSelectedFilesCommand.CanExecute(null)) return;
         await _vm.DownloadSelectedFilesCommand.ExecuteAsync(null);
+    }
 
     private void ChangeDestination_Click(object sender, RoutedEventArgs e) =>
         _vm.ChangeDestination(CheckedItems(), _profile, _categories, _importTime, this);
