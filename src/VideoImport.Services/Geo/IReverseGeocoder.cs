@@ -5,8 +5,7 @@ namespace VideoImport.Services.Geo;
 /// <summary>
 /// Result of a single reverse-geocoding lookup. Distinguishes a successful lookup
 /// that produced a usable place name, a successful lookup that simply found nothing
-/// at that coordinate, and a failure of the service itself (spec 15, "Record
-/// location — No Internet During Lookup").
+/// at that coordinate, and a failure of the service itself.
 /// </summary>
 public enum GeocodeStatus
 {

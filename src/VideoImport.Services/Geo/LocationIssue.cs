@@ -3,7 +3,7 @@ namespace VideoImport.Services.Geo;
 /// <summary>
 /// Explains why a video has no imported location, in plain language. Shown in the
 /// preview area for a video with no valid GPS and no imported location — a normal
-/// state, not an error (spec 15, "No GPS").
+/// state, not an error.
 /// </summary>
 public enum LocationIssue
 {

@@ -14,7 +14,7 @@ public static class ExplorerHelper
         Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{path}\"") { UseShellExecute = true });
 
     /// <summary>
-    /// Pasta comum mais profunda dos arquivos finais (Fase 2r). Devolve essa pasta se ela
+    /// Pasta comum mais profunda dos arquivos finais. Devolve essa pasta se ela
     /// existir no disco e estiver dentro de <paramref name="root"/>; caso contrário (ou sem
     /// arquivos), devolve <paramref name="root"/>.
     /// </summary>

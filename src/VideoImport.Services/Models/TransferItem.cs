@@ -14,7 +14,7 @@ public partial class TransferItem : ObservableObject
     public DateTime? FileDate { get; init; }
 
     /// <summary>
-    /// Chave da categoria escolhida manualmente pelo usuário (Fase 2g). Quando diferente
+    /// Chave da categoria escolhida manualmente pelo usuário. Quando diferente
     /// da categoria do <see cref="Place"/>, o destino é calculado a partir dela em vez da
     /// cadeia regra→local→pendências (via <see cref="ImportExecutionService.ComputeDestinationFolder"/>).
     /// </summary>

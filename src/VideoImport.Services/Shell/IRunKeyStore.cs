@@ -1,7 +1,7 @@
 namespace VideoImport.Services.Shell;
 
 /// <summary>
-/// The minimal Windows Registry surface start-on-sign-in needs (spec 19):
+/// The minimal Windows Registry surface start-on-sign-in needs:
 /// read, write, and delete one named value under a single, fixed key. Exists as
 /// its own interface — rather than leaning directly on <c>Microsoft.Win32.RegistryKey</c>
 /// — so the service's per-user/machine-wide switching, duplicate cleanup, and

@@ -2,7 +2,7 @@ namespace VideoImport.Services.Shell;
 
 /// <summary>
 /// Garante uma instância do app por usuário: a segunda execução ativa a janela da
-/// primeira (via evento) e encerra. EXCEÇÃO justificada em code-structure §3.3:
+/// primeira (via evento) e encerra. EXCEÇÃO justificada:
 /// acesso a SO — sem interface.
 /// </summary>
 public sealed class SingleInstanceGuard : IDisposable

@@ -1,7 +1,7 @@
 namespace VideoImport.Services.Shell;
 
 /// <summary>
-/// Inicialização com o Windows por usuário (RF-12), consultando o SO em vez de
+/// Inicialização com o Windows por usuário, consultando o SO em vez de
 /// guardar estado em settings. EXCEÇÃO justificada: acesso ao registro do SO —
 /// sem interface.
 /// </summary>

@@ -43,7 +43,7 @@ public class FileSystemSourceProvider : ISourceProvider
             FileMode.Open,
             FileAccess.Read,
             // FileShare.Read: câmera gravando novo arquivo não bloqueia a leitura
-            // dos já concluídos (RF-02.1).
+            // dos já concluídos.
             FileShare.Read,
             bufferSize: 1024 * 1024,
             useAsync: true);

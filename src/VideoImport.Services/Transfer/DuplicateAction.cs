@@ -2,17 +2,17 @@ namespace VideoImport.Services.Transfer;
 
 /// <summary>
 /// What a user has decided to do with a file that collides with an existing
-/// destination file (SPEC_Rules_v2.0 §7.5(2)-(3)).
+/// destination file.
 /// </summary>
 public enum DuplicateUserChoice
 {
-	/// <summary>Replace the existing file, then verify the replacement (§7.5(3)).</summary>
+	/// <summary>Replace the existing file, then verify the replacement.</summary>
 	Overwrite,
 
-	/// <summary>Queue the file to import under a '-copy' name instead (§7.5(2)).</summary>
+	/// <summary>Queue the file to import under a '-copy' name instead.</summary>
 	Rename,
 
-	/// <summary>Leave both files alone; do not delete the source (§7.5(5)(b)).</summary>
+	/// <summary>Leave both files alone; do not delete the source.</summary>
 	Skip,
 }
 

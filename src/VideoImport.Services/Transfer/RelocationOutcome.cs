@@ -2,7 +2,7 @@ namespace VideoImport.Services.Transfer;
 
 /// <summary>
 /// The outcome of relocating an already-imported file to a new destination folder
-/// (spec 16 §3.2.4/§3.2.5 "Move To…" and "Move All To…"). Returned for every move
+/// ("Move To…" and "Move All To…"). Returned for every move
 /// rather than throwing, so the caller decides how to react.
 /// </summary>
 public enum RelocationOutcome

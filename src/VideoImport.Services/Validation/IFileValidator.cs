@@ -3,7 +3,7 @@ namespace VideoImport.Services.Validation;
 /// <summary>
 /// Confirms an imported destination file's on-disk size matches its expected size,
 /// and reads back its container-reported duration. This is a separate, later check
-/// from the source-vs-destination SHA-256 comparison (Rules §17.2).
+/// from the source-vs-destination SHA-256 comparison.
 /// </summary>
 public interface IFileValidator
 {

@@ -5,7 +5,7 @@ namespace VideoImport.Services.Connect.Sessions;
 /// <summary>
 /// Owns the Connect session lifecycle: creation, manifest registration, chunk
 /// ordering, completion, cancellation, and result listing. Enforces every
-/// spec-17 §5.4 rule (unknown file IDs, chunk overruns past the manifest size,
+/// chunk rule (unknown file IDs, chunk overruns past the manifest size,
 /// chunks declared for an already-completed file). Tests call the public
 /// surface directly without any HTTP, storage, or Kestrel dependency.
 /// </summary>
@@ -28,8 +28,8 @@ public interface IConnectSessionManager
 		IReadOnlyList<ManifestFileItem> items, CancellationToken cancellationToken = default);
 
 	/// <summary>
-	/// Returns the device's own session projected for a re-pair status poll
-	/// (spec 17 §4.3). Throws <see cref="ConnectSessionNotFoundException"/> for an
+	/// Returns the device's own session projected for a re-pair status poll.
+	/// Throws <see cref="ConnectSessionNotFoundException"/> for an
 	/// unknown or cross-device session ID.
 	/// </summary>
 	Task<ConnectSessionRecord> GetSessionAsync(string sessionId, string deviceId,

@@ -1,7 +1,7 @@
 namespace VideoImport.Services.Connect.Storage;
 
 /// <summary>
-/// Owns Connect's temporary staging area (spec 17 §6.1). Appends chunk bytes to a
+/// Owns Connect's temporary staging area. Appends chunk bytes to a
 /// per-file part file for the lifetime of the transfer, verifies the finished file's
 /// SHA-256 against the expected value, and removes every temp file belonging to a
 /// stopped session regardless of outcome.
@@ -25,7 +25,7 @@ public interface IConnectStorageManager
 	/// <summary>
 	/// Independently recomputes the part file's SHA-256 and byte count, comparing both
 	/// against the client-provided manifest values. The <c>sizeBytes</c> check is the
-	/// authoritative one against manifest truncation (spec 17 §5.4) — the chunk-level
+	/// authoritative one against manifest truncation — the chunk-level
 	/// SHA-256 check alone cannot catch a coherently-but-truncated client send.
 	/// Returns (matched, failureReason) rather than throwing for an ordinary mismatch.
 	/// </summary>

@@ -43,7 +43,7 @@ public static class MtpDeviceResolver
 
     /// <summary>
     /// Resolve o dispositivo do perfil: procura por serial; sem correspondência, cai para
-    /// o primeiro cujo nome amigável coincide. Falha em vez de escolher errado (RF-02.6).
+    /// o primeiro cujo nome amigável coincide. Falha em vez de escolher errado.
     /// </summary>
     public static MediaDevice ResolveOrThrow(DeviceProfile profile)
     {

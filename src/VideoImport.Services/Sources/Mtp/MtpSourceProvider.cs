@@ -4,7 +4,7 @@ namespace VideoImport.Services.Sources.Mtp;
 
 /// <summary>
 /// Provider MTP: enumera recursivamente todos os arquivos da pasta informada no device.
-/// Transferência só via arquivo original (RF-02.4).
+/// Transferência só via arquivo original.
 /// </summary>
 public class MtpSourceProvider : ISourceProvider
 {
