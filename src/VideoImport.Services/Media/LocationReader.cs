@@ -217,11 +217,11 @@ public static partial class LocationReader
         try
         {
             var children = ChildBoxes(meta, 4, meta.Length).ToList();
-            var infe = children.FirstOrDefault(b => b.Type == "iinf");
+            var iinf = children.FirstOrDefault(b => b.Type == "iinf");
             var iloc = children.FirstOrDefault(b => b.Type == "iloc");
-            if (infe.Type is null || iloc.Type is null) return null;
+            if (iinf.Type is null || iloc.Type is null) return null;
 
-            var itemId = FindExifItemId(meta, infe.Start, infe.End);
+            var itemId = FindExifItemId(meta, iinf.Start, iinf.End);
             return itemId is { } id ? FindItemExtent(meta, iloc.Start, iloc.End, id) : null;
         }
         catch (Exception ex) when (ex is ArgumentException or IndexOutOfRangeException or OverflowException)

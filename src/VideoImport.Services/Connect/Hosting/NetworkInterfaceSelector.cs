@@ -72,7 +72,7 @@ public static class NetworkInterfaceSelector
 
         var ordered = entries
             .DistinctBy(c => c.Id)
-            .OrderBy(c => (int)c.Tier)
+            .OrderBy(c => c.Tier)
             .ThenByDescending(c => c.Score)
             .ThenBy(c => c.Name, StringComparer.OrdinalIgnoreCase)
             .ThenBy(c => c.Id, StringComparer.Ordinal)
@@ -81,8 +81,7 @@ public static class NetworkInterfaceSelector
         var best = ordered.FirstOrDefault(c => c.Tier == NetworkInterfaceTier.Physical)
               ?? ordered.FirstOrDefault(c => c.Tier == NetworkInterfaceTier.Virtual);
 
-        var recommended = best;
-        var final = ordered.Select(c => c.Id == recommended?.Id
+        var final = ordered.Select(c => c.Id == best?.Id
             ? c with { IsRecommended = true }
             : c).ToList();
 

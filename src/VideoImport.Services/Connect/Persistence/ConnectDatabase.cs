@@ -108,15 +108,15 @@ public sealed class ConnectDatabase : IConnectDatabase
             }
             if (!existingColumns.Contains("FinalDestinationPath"))
             {
-                await using var pragmaCmd = conn.CreateCommand();
-                pragmaCmd.CommandText = "ALTER TABLE SessionFiles ADD COLUMN FinalDestinationPath TEXT;";
-                await pragmaCmd.ExecuteNonQueryAsync(cancellationToken);
+                await using var alterCmd = conn.CreateCommand();
+                alterCmd.CommandText = "ALTER TABLE SessionFiles ADD COLUMN FinalDestinationPath TEXT;";
+                await alterCmd.ExecuteNonQueryAsync(cancellationToken);
             }
             if (!existingColumns.Contains("PlannedDestinationFolder"))
             {
-                await using var pragmaCmd = conn.CreateCommand();
-                pragmaCmd.CommandText = "ALTER TABLE SessionFiles ADD COLUMN PlannedDestinationFolder TEXT;";
-                await pragmaCmd.ExecuteNonQueryAsync(cancellationToken);
+                await using var alterCmd = conn.CreateCommand();
+                alterCmd.CommandText = "ALTER TABLE SessionFiles ADD COLUMN PlannedDestinationFolder TEXT;";
+                await alterCmd.ExecuteNonQueryAsync(cancellationToken);
             }
         }
         finally
