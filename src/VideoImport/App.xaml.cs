@@ -40,7 +40,7 @@ public partial class App : Application
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
         base.OnStartup(e);
-        var startInTray = e.Args.Contains("--tray", StringComparer.OrdinalIgnoreCase);
+        var startInTray = e.Args.Contains(StartupRegistration.TrayArgument, StringComparer.OrdinalIgnoreCase);
 
         ApplyStartWithWindows();
 

@@ -23,7 +23,7 @@ namespace VideoImport.ViewModels;
 
 public partial class ConnectViewModel : ObservableObject, IDisposable
 {
-    public const int DefaultPort = 50200;
+    public const int DefaultPort = VideoImport.Services.Connect.Lifecycle.ConnectLifecyclePolicy.DefaultPort;
     public const int LastFallbackPort = 50210;
     public const string PortRangeMessage = "Porta inválida: use um número entre 1024 e 65535.";
     private const int WinErrAccessDenied = 10013;
