@@ -47,8 +47,7 @@ public class WifiImportService : IWifiImportService
     {
         _ = Task.Run(async () =>
         {
-            var sem = _sessionLocks.GetOrAdd(sessionId, _ => new SemaphoreSlim(1, 1));
-            await sem.WaitAsync(_serviceCts.Token);
+            using var sessionLock = await LockSessionAsync(sessionId, _serviceCts.Token);
 
             try
             {
@@ -76,10 +75,6 @@ public class WifiImportService : IWifiImportService
             catch (Exception ex)
             {
                 await RecoverAfterUnexpectedErrorAsync(sessionId, fileId, ex.Message);
-            }
-            finally
-            {
-                sem.Release();
             }
         });
     }
